@@ -1,0 +1,70 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Feeds.Tests
+{
+	[Collection("Smtp")]
+	public class ProgramTests
+	{
+		SmtpFixture Smtp;
+
+		public ProgramTests(SmtpFixture Smtp)
+		{
+			this.Smtp = Smtp;
+			Smtp.Server.ClearReceivedEmail();
+		}
+
+		[Fact]
+		public void MailsNewAcceptedItemsOnce()
+		{
+			using (FeedServer Http = new FeedServer())
+			{
+				FeedsProcess Feeds = new FeedsProcess();
+				string Setup = FeedsProcess.Setup("<store file=\"store.xml\"/>",
+					FeedsProcess.Feed("missing", Http.Url + "missing.xml", ""),
+					FeedsProcess.Feed("news", Http.Url + "rss2.xml", "<filter field=\"title\"><keywords><keyword value=\"release\"/></keywords></filter>"));
+
+				string Output = Feeds.Run(Setup);
+
+				Assert.Equal(0, Feeds.ExitCode);
+				Assert.Contains("Feed 'missing' Exception (" + Http.Url + "missing.xml) : ", Output);
+				Assert.Matches(@"Release 2\.0 is out \(Software, News\)\n(Loop .*\n)*  - Sent", Output);
+				Assert.Contains("Weekly sponsored offer (Advertising)\n  - Not sent (Filter)", Output);
+
+				var Mail = Assert.Single(Smtp.Mails());
+				Assert.Equal("[RSS] Release 2.0 is out (Software, News)", Mail.Subject);
+				Assert.Equal("news", Mail.Headers["RSS-ID"]);
+				Assert.Equal("News", Mail.Headers["RSS-Category"]);
+				Assert.Equal("+release", Mail.Headers["RSS-Match"]);
+				Assert.Contains("Release 2.0 is out", Mail.HtmlBody);
+				Assert.Contains("http://example.com/release-2.0", Mail.HtmlBody);
+				Assert.Contains("The full release notes", Mail.HtmlBody);
+				Assert.DoesNotMatch("@[A-Z_]+@", Mail.HtmlBody);
+
+				var IDs = XDocument.Load(Path.Combine(Feeds.Dir, "store.xml")).Root.Elements("id").ToList();
+				Assert.Equal(new[] { "release-2.0/Yes", "http://example.com/offer/No" }, IDs.Select(E => E.Attribute("guid").Value + "/" + E.Attribute("sent").Value));
+
+				Smtp.Server.ClearReceivedEmail();
+				Output = Feeds.Run(Setup);
+
+				Assert.Contains("  - GUID exists", Output);
+				Assert.Empty(Smtp.Mails());
+			}
+		}
+
+		[Fact]
+		public void MissingSetupFileIsAUsageError()
+		{
+			FeedsProcess Feeds = new FeedsProcess();
+
+			string Output = Feeds.Execute("missing.xml");
+
+			Assert.Equal(5, Feeds.ExitCode);
+			Assert.Contains("Usage : Feeds [setup.xml]", Output);
+			Assert.Contains("Failed to open setup file : 'missing.xml'", Output);
+		}
+	}
+}
