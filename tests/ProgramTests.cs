@@ -9,6 +9,10 @@ namespace Feeds.Tests
 	[Collection("Smtp")]
 	public class ProgramTests
 	{
+		// netDumbster serves one connection at a time, and the program leaves each of its SMTP connections open
+		// until it ends: a run mails one item at the most, here the one that this title filter accepts
+		const string Release = "<filter field=\"title\"><keywords><keyword value=\"release\"/></keywords></filter>";
+
 		SmtpFixture Smtp;
 
 		public ProgramTests(SmtpFixture Smtp)
@@ -25,7 +29,7 @@ namespace Feeds.Tests
 				FeedsProcess Feeds = new FeedsProcess();
 				string Setup = FeedsProcess.Setup("<store file=\"store.xml\"/>",
 					FeedsProcess.Feed("missing", Http.Url + "missing.xml", ""),
-					FeedsProcess.Feed("news", Http.Url + "rss2.xml", "<filter field=\"title\"><keywords><keyword value=\"release\"/></keywords></filter>"));
+					FeedsProcess.Feed("news", Http.Url + "rss2.xml", Release));
 
 				string Output = Feeds.Run(Setup);
 
@@ -51,6 +55,24 @@ namespace Feeds.Tests
 				Output = Feeds.Run(Setup);
 
 				Assert.Contains("  - GUID exists", Output);
+				Assert.Empty(Smtp.Mails());
+			}
+		}
+
+		[Fact]
+		public void WithoutStoreElementSecondRunMailsNothing()
+		{
+			using (FeedServer Http = new FeedServer())
+			{
+				FeedsProcess Feeds = new FeedsProcess();
+				string Setup = FeedsProcess.Setup("", FeedsProcess.Feed("news", Http.Url + "rss2.xml", Release));
+
+				Feeds.Run(Setup);
+				Assert.Single(Smtp.Mails());
+				Assert.True(File.Exists(Path.Combine(Feeds.Dir, "uids.xml")));
+
+				Smtp.Server.ClearReceivedEmail();
+				Feeds.Run(Setup);
 				Assert.Empty(Smtp.Mails());
 			}
 		}

@@ -63,5 +63,30 @@ namespace Feeds.Tests
 
 			Assert.Equal(new[] { true, true, true, false }, Accepted(Setup.Feeds["global"]));
 		}
+
+		[Fact]
+		public void SaveStoreDropsOldItemsOfFeedsWithMinimum()
+		{
+			string Store = Path.GetTempFileName();
+			string Old = "2020-01-01T00:00:00Z";
+			File.WriteAllText(Store, "<store>"
+				+ "<id url=\"http://x/big\" guid=\"old1\" date=\"" + Old + "\"/>"
+				+ "<id url=\"http://x/big\" guid=\"old2\" date=\"" + Old + "\"/>"
+				+ "<id url=\"http://x/big\" guid=\"new\" date=\"" + DateTime.UtcNow.ToString("o") + "\"/>"
+				+ "<id url=\"http://x/small\" guid=\"old3\" date=\"" + Old + "\"/>"
+				+ "</store>");
+
+			Setup Setup = new Setup();
+			Setup.Minimum = 3;
+			Setup.LoadStore(Store);
+			Setup.SaveStore(Store);
+
+			Setup Saved = new Setup();
+			Saved.LoadStore(Store);
+			Assert.False(Saved.Exists("http://x/big", "old1"));
+			Assert.False(Saved.Exists("http://x/big", "old2"));
+			Assert.True(Saved.Exists("http://x/big", "new"));
+			Assert.True(Saved.Exists("http://x/small", "old3"));
+		}
 	}
 }

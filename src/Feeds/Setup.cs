@@ -197,8 +197,6 @@ namespace Feeds
 				{
 					Store = N1.Attributes["file"].InnerText;
 					
-					LoadStore(Store);
-					
 					System.Diagnostics.Trace.WriteLine("Store File : " + Store + " (Loaded)");
 				}
 				
@@ -212,6 +210,8 @@ namespace Feeds
 					int.TryParse(N1.Attributes["minimum"].InnerText, out Minimum);
 				}
 			}
+			
+			LoadStore(Store);
 			
 			foreach(System.Xml.XmlNode N2 in XDoc.SelectNodes("/setup/filters/filter"))
 			{
