@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -74,6 +75,28 @@ namespace Feeds.Tests
 				Smtp.Server.ClearReceivedEmail();
 				Feeds.Run(Setup);
 				Assert.Empty(Smtp.Mails());
+			}
+		}
+
+		[Fact]
+		public void PluginWritesIntoTheMailsOfTheFeedThatNamesIt()
+		{
+			using (FeedServer Http = new FeedServer())
+			{
+				FeedsProcess Feeds = new FeedsProcess();
+				Directory.CreateDirectory(Path.Combine(Feeds.Dir, "Plugins"));
+				File.Copy(Path.Combine(AppContext.BaseDirectory, "ItemInfo.dll"), Path.Combine(Feeds.Dir, "Plugins", "ItemInfo.dll"));
+
+				string Output = Feeds.Run(FeedsProcess.Setup("", FeedsProcess.Feed("plugged", Http.Url + "rss2.xml", "<plugin name=\"ItemInfo\"/>" + Release)));
+
+				Assert.Contains("ItemInfo : Initialize (Setup)", Output);
+				Assert.Contains("ItemInfo : Uninitialize", Output);
+				Assert.Contains("Categories : Software, News", Assert.Single(Smtp.Mails()).HtmlBody);
+
+				Smtp.Server.ClearReceivedEmail();
+				Feeds.Run(FeedsProcess.Setup("", FeedsProcess.Feed("plain", Http.Url + "rss2.xml?plain", Release)));
+
+				Assert.DoesNotContain("Categories :", Assert.Single(Smtp.Mails()).HtmlBody);
 			}
 		}
 

@@ -76,6 +76,7 @@ namespace Feeds
 					Manager.Path = Path;
 					Manager.Pattern = "*.dll";
 					Manager.LoadPlugins();
+					Manager.Initialize(Setup);
 				}
 			}
 			catch (Exception e)
@@ -160,6 +161,9 @@ namespace Feeds
 			}
 
 			Setup.SaveStore(Setup.Store);
+
+			if (Manager != null)
+				Manager.Uninitialize();
 
 			return 0;
 		}
