@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Feeds.Tests
@@ -47,6 +48,27 @@ namespace Feeds.Tests
 		}
 
 		[Fact]
+		public void LoadURLClosesTheResponseOfAStatusThatIsNotOK()
+		{
+			using (FeedServer Http = new FeedServer())
+			{
+				foreach (string File in new[] { "rss2.xml?status=202", "missing.xml" })
+				{
+					Assert.ThrowsAny<Exception>(() => new Feed().LoadURL(Http.Url + File));
+					// A closed response frees its connection once the rest of its body is read, in the background
+					System.Threading.Thread.Sleep(500);
+				}
+
+				Feed Feed = new Feed();
+				Feed.LoadURL(Http.Url + "rss2.xml");
+
+				Assert.Equal(2, Feed.Count);
+				// Each response closed, its connection serves the next request
+				Assert.Single(Http.Ports.Distinct());
+			}
+		}
+
+		[Fact]
 		public void MailFillsTheBlocksWithValues()
 		{
 			Feed.Item Item = Load("rss2.xml")[0];
@@ -56,15 +78,17 @@ namespace Feeds.Tests
 
 			Assert.Contains("<img src=\"http://example.com/logo.png\" title=\"Example logo\"/>", Body);
 			Assert.Contains("From the plugin", Body);
+			Assert.Contains("<a href=\"http://example.com/release-2.0?from=rss&amp;to=mail\"", Body);
 			Assert.Contains("<a href=\"http://example.com/release.mp3\">", Body);
 			Assert.Contains("(audio/mpeg)", Body);
 			Assert.Contains("12345 bytes", Body);
 		}
 
 		[Fact]
-		public void MailDropsEmptyBlocksAndCutsLongTitle()
+		public void MailDropsEmptyBlocksAndCutsLongOrMissingTitle()
 		{
-			var Mail = Load("rss091.xml")[0].ToMail("feeds@localhost", "reader@localhost");
+			Feed Feed = Load("rss091.xml");
+			var Mail = Feed[0].ToMail("feeds@localhost", "reader@localhost");
 
 			Assert.Equal("[RSS] A very long title that goes on and on, well past the width that a mail subje...", Mail.Subject);
 			Assert.DoesNotContain("<img", Mail.Body);
@@ -72,6 +96,7 @@ namespace Feeds.Tests
 			Assert.DoesNotContain("ENCLOSURE", Mail.Body);
 			Assert.DoesNotContain("bytes", Mail.Body);
 			Assert.Contains("Old text", Mail.Body);
+			Assert.Equal("[RSS] ", Feed[1].ToMail("feeds@localhost", "reader@localhost").Subject);
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -32,12 +33,15 @@ namespace Feeds.Tests
 	{
 	}
 
-	// Serves the files of Data/ on 127.0.0.1, and 404 for any other path
+	// Serves the files of Data/ on 127.0.0.1 (with the status of "?status=…" if given), and 404 for any other path;
+	// keeps the client port of each request
 	public class FeedServer : IDisposable
 	{
 		HttpListener Listener = new HttpListener();
 
 		public string Url;
+
+		public List<int> Ports = new List<int>();
 
 		public FeedServer()
 		{
@@ -67,11 +71,22 @@ namespace Feeds.Tests
 				}
 
 				string File = Path.Combine(AppContext.BaseDirectory, "Data", Path.GetFileName(Context.Request.Url.LocalPath));
+				string Status = Context.Request.QueryString["status"];
+
+				Ports.Add(Context.Request.RemoteEndPoint.Port);
 
 				if (System.IO.File.Exists(File))
+				{
+					if (Status != null)
+						Context.Response.StatusCode = int.Parse(Status);
+
 					Context.Response.OutputStream.Write(System.IO.File.ReadAllBytes(File));
+				}
 				else
+				{
 					Context.Response.StatusCode = 404;
+					Context.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes("Not found"));
+				}
 
 				Context.Response.Close();
 			}

@@ -90,7 +90,9 @@ namespace Feeds.Tests
 
 				Assert.Contains("ItemInfo : Initialize (Setup)", Output);
 				Assert.Contains("ItemInfo : Uninitialize", Output);
-				Assert.Contains("Categories : Software, News", Assert.Single(Smtp.Mails()).HtmlBody);
+				string Body = Assert.Single(Smtp.Mails()).HtmlBody;
+				Assert.Contains("Link : <a href=\"http://example.com/release-2.0?from=rss&amp;to=mail\">http://example.com/release-2.0?from=rss&amp;to=mail</a>", Body);
+				Assert.Contains("Categories : Software, News", Body);
 
 				Smtp.Server.ClearReceivedEmail();
 				Feeds.Run(FeedsProcess.Setup("", FeedsProcess.Feed("plain", Http.Url + "rss2.xml?plain", Release)));

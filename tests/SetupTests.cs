@@ -38,7 +38,7 @@ namespace Feeds.Tests
 			Setup.Load(Data("setup.xml"));
 			FeedList FeedInfo = Setup.Feeds["title"];
 
-			Assert.Equal(new[] { true, false, true, false }, Accepted(FeedInfo));
+			Assert.Equal(new[] { true, false, true, false, false }, Accepted(FeedInfo));
 
 			Feed Feed = new Feed();
 			Feed.LoadFile(Data("filters.xml"));
@@ -47,12 +47,12 @@ namespace Feeds.Tests
 		}
 
 		[Fact]
-		public void FiltersCategoriesAcceptingAndRejecting()
+		public void FiltersCategoriesAcceptingAndRejectingInAnyList()
 		{
 			Setup Setup = new Setup();
 			Setup.Load(Data("setup.xml"));
 
-			Assert.Equal(new[] { true, false, false, false }, Accepted(Setup.Feeds["category"]));
+			Assert.Equal(new[] { true, false, false, true, false }, Accepted(Setup.Feeds["category"]));
 		}
 
 		[Fact]
@@ -61,7 +61,7 @@ namespace Feeds.Tests
 			Setup Setup = new Setup();
 			Setup.Load(Data("setup.xml"));
 
-			Assert.Equal(new[] { true, true, true, false }, Accepted(Setup.Feeds["global"]));
+			Assert.Equal(new[] { true, true, true, false, true }, Accepted(Setup.Feeds["global"]));
 		}
 
 		[Fact]

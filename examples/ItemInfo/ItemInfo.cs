@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Net;
 using Feeds;
 
 namespace Examples
@@ -42,8 +43,8 @@ namespace Examples
 			if (Item == null)
 				return false;
 
-			Item.PluginData = "Link : <a href=\"" + Item.Link + "\">" + Item.Link + "</a><br />"
-				+ "Categories : " + string.Join(", ", Item.Categories.ToArray());
+			Item.PluginData = "Link : <a href=\"" + WebUtility.HtmlEncode(Item.Link) + "\">" + WebUtility.HtmlEncode(Item.Link) + "</a><br />"
+				+ "Categories : " + WebUtility.HtmlEncode(string.Join(", ", Item.Categories.ToArray()));
 
 			return true;
 		}

@@ -85,7 +85,7 @@ namespace Feeds
 			{
 				get
 				{
-					return Parent.GetStringNode(Node, "title");
+					return Parent.GetStringNode(Node, "title") ?? string.Empty;
 				}
 			}
 
@@ -303,7 +303,7 @@ namespace Feeds
 				Body = SetTag(Body, "DATE", Date.ToShortDateString());
 				Body = SetTag(Body, "TIME", Date.ToShortTimeString());
 				Body = SetTag(Body, "DESCRIPTION", Content);
-				Body = SetTag(Body, "LINK", Link);
+				Body = SetTag(Body, "LINK", WebUtility.HtmlEncode(Link));
 
 				Message.Body = Body;
 				Message.SubjectEncoding = Encoding.UTF8;
@@ -391,7 +391,22 @@ namespace Feeds
 			HttpWebRequest Request = (HttpWebRequest)WebRequest.Create(Url);
 			Request.Method = "GET";
 
-			HttpWebResponse Response = (HttpWebResponse)Request.GetResponse();
+			HttpWebResponse Received;
+
+			try
+			{
+				Received = (HttpWebResponse)Request.GetResponse();
+			}
+			catch (WebException e)
+			{
+				// A status that is not OK throws, with the response: close it, as the one received is closed on return
+				if (e.Response != null)
+					e.Response.Close();
+
+				throw;
+			}
+
+			using HttpWebResponse Response = Received;
 
 			if (Response.StatusCode == HttpStatusCode.OK)
 			{

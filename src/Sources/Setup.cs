@@ -136,6 +136,8 @@ namespace Feeds
 						{
 							foreach (List<Filter> AndList in Filters)
 							{
+								bool Ok = true;
+
 								foreach (Filter Val in AndList)
 								{
 									if (Val.Accept)
@@ -143,17 +145,20 @@ namespace Feeds
 										if (HasCategory(Item.Categories, Val.Value))
 											continue;
 
-										return false;
+										Ok = false;
 									}
 									else
 									{
 										if (HasCategory(Item.Categories, Val.Value))
-											return false;
+											Ok = false;
 									}
 								}
+
+								if (Ok)
+									return true;
 							}
 
-							return true;
+							return false;
 						}
 
 						case "title":
