@@ -43,7 +43,9 @@ namespace Examples
 			if (Item == null)
 				return false;
 
-			Item.PluginData = "Link : <a href=\"" + WebUtility.HtmlEncode(Item.Link) + "\">" + WebUtility.HtmlEncode(Item.Link) + "</a><br />"
+			string Link = WebUtility.HtmlEncode(Item.Link);
+
+			Item.PluginData = "Link : <a href=\"" + Link + "\">" + Link + "</a><br />"
 				+ "Categories : " + WebUtility.HtmlEncode(string.Join(", ", Item.Categories.ToArray()));
 
 			return true;
