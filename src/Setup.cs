@@ -181,49 +181,49 @@ namespace Feeds
 				System.Diagnostics.Trace.WriteLine("SMTP Server : " + SMTP);
 			}
 			
-			System.Xml.XmlNode N1 = XDoc.SelectSingleNode("/setup/debug");
+			XmlNode Node = XDoc.SelectSingleNode("/setup/debug");
 			
-			if(N1 != null && N1.Attributes["value"] != null)
+			if(Node != null && Node.Attributes["value"] != null)
 			{
-				if(N1.Attributes["value"].InnerText == "yes" || N1.Attributes["value"].InnerText == "true")
+				if(Node.Attributes["value"].InnerText == "yes" || Node.Attributes["value"].InnerText == "true")
 				{
 					Debug = true;
 				}
 			}
 			
-			if((N1 = XDoc.SelectSingleNode("/setup/store")) != null)
+			if((Node = XDoc.SelectSingleNode("/setup/store")) != null)
 			{
-				if(N1.Attributes["file"] != null)
+				if(Node.Attributes["file"] != null)
 				{
-					Store = N1.Attributes["file"].InnerText;
+					Store = Node.Attributes["file"].InnerText;
 					
 					System.Diagnostics.Trace.WriteLine("Store File : " + Store + " (Loaded)");
 				}
 				
-				if(N1.Attributes["days"] != null)
+				if(Node.Attributes["days"] != null)
 				{
-					int.TryParse(N1.Attributes["days"].InnerText, out Days);
+					int.TryParse(Node.Attributes["days"].InnerText, out Days);
 				}
 				
-				if(N1.Attributes["minimum"] != null)
+				if(Node.Attributes["minimum"] != null)
 				{
-					int.TryParse(N1.Attributes["minimum"].InnerText, out Minimum);
+					int.TryParse(Node.Attributes["minimum"].InnerText, out Minimum);
 				}
 			}
 			
 			LoadStore(Store);
 			
-			foreach(System.Xml.XmlNode N2 in XDoc.SelectNodes("/setup/filters/filter"))
+			foreach(XmlNode FilterNode in XDoc.SelectNodes("/setup/filters/filter"))
 			{
-				if(N2.Attributes["id"] != null)
+				if(FilterNode.Attributes["id"] != null)
 				{
-					string ID = N2.Attributes["id"].InnerText;
+					string ID = FilterNode.Attributes["id"].InnerText;
 				
 					System.Diagnostics.Trace.WriteLine("Filter ID : " + ID);
 					
 					if(!Filters.ContainsKey(ID))
 					{
-						Filters.Add(ID, LoadFilters(N2));
+						Filters.Add(ID, LoadFilters(FilterNode));
 					}
 					else
 					{
@@ -236,15 +236,15 @@ namespace Feeds
 				}
 			}
 			
-			foreach(XmlNode N3 in XDoc.SelectNodes("/setup/feed"))
+			foreach(XmlNode FeedNode in XDoc.SelectNodes("/setup/feed"))
 			{
 				FeedList F = new FeedList();
 				
 				F.Enabled = true;
 				
-				if(N3.Attributes["enable"] != null)
+				if(FeedNode.Attributes["enable"] != null)
 				{
-					if(string.Compare(N3.Attributes["enable"].InnerText,"false",true) == 0 || string.Compare(N3.Attributes["enable"].InnerText,"no",true) == 0)
+					if(string.Compare(FeedNode.Attributes["enable"].InnerText,"false",true) == 0 || string.Compare(FeedNode.Attributes["enable"].InnerText,"no",true) == 0)
 					{
 						F.Enabled = false;
 						
@@ -255,24 +255,24 @@ namespace Feeds
 					}
 				}
 					
-				if(N3.Attributes["category"] != null)
+				if(FeedNode.Attributes["category"] != null)
 				{
-					F.Category = N3.Attributes["category"].InnerText;
+					F.Category = FeedNode.Attributes["category"].InnerText;
 				}
 					
-				if(N3.Attributes["url"] != null)
+				if(FeedNode.Attributes["url"] != null)
 				{	
-					F.Url = N3.Attributes["url"].InnerText;
+					F.Url = FeedNode.Attributes["url"].InnerText;
 				}
 				else
 				{
-					Console.Error.WriteLine("Error : Feed has no Url !\n" + N3.InnerXml + "\n");
+					Console.Error.WriteLine("Error : Feed has no Url !\n" + FeedNode.InnerXml + "\n");
 					continue;
 				}
 					
-				if(N3.Attributes["id"] != null)
+				if(FeedNode.Attributes["id"] != null)
 				{
-					F.ID = N3.Attributes["id"].InnerText;
+					F.ID = FeedNode.Attributes["id"].InnerText;
 				}
 				else
 				{
@@ -280,44 +280,44 @@ namespace Feeds
 					continue;	
 				}
 					
-				XmlNode N4 = N3.SelectSingleNode("plugin");
+				XmlNode Child = FeedNode.SelectSingleNode("plugin");
 							
-				if(N4 != null && N4.Attributes["name"] != null)
+				if(Child != null && Child.Attributes["name"] != null)
 				{
-					F.Plugin = N4.Attributes["name"].InnerText;
+					F.Plugin = Child.Attributes["name"].InnerText;
 				}
 					
-				if((N4 = N3.SelectSingleNode("from")) != null)
+				if((Child = FeedNode.SelectSingleNode("from")) != null)
 				{
 					string Name = string.Empty;
 					string Email = string.Empty;
 					
-					if(N4.Attributes["name"] != null)
+					if(Child.Attributes["name"] != null)
 					{
-						Name = N4.Attributes["name"].InnerText;
+						Name = Child.Attributes["name"].InnerText;
 					}
 						
-					if(N4.Attributes["email"] != null)
+					if(Child.Attributes["email"] != null)
 					{
-						Email = N4.Attributes["email"].InnerText;
+						Email = Child.Attributes["email"].InnerText;
 					}
 					
 					F.From = new MailAddress(Email, Name); 	
 				}
 					
-				if((N4 = N3.SelectSingleNode("to")) != null)
+				if((Child = FeedNode.SelectSingleNode("to")) != null)
 				{
 					string Name = string.Empty;
 					string Email = string.Empty;
 						
-					if(N4.Attributes["name"] != null)
+					if(Child.Attributes["name"] != null)
 					{
-						Name = N4.Attributes["name"].InnerText;
+						Name = Child.Attributes["name"].InnerText;
 					}
 					
-					if(N4.Attributes["email"] != null)
+					if(Child.Attributes["email"] != null)
 					{
-						Email = N4.Attributes["email"].InnerText;
+						Email = Child.Attributes["email"].InnerText;
 					}
 						
 					F.To = new MailAddress(Email, Name);	
@@ -327,11 +327,11 @@ namespace Feeds
 				System.Diagnostics.Trace.WriteLine("From    : " + F.From.ToString());
 				System.Diagnostics.Trace.WriteLine("To      : " + F.To.ToString());
 				
-				foreach(XmlNode N5 in N3.SelectNodes("filter"))
+				foreach(XmlNode FilterNode in FeedNode.SelectNodes("filter"))
 				{
-					if(N5.Attributes["use"] != null)
+					if(FilterNode.Attributes["use"] != null)
 					{
-						string UseID = N5.Attributes["use"].InnerText;
+						string UseID = FilterNode.Attributes["use"].InnerText;
 						
 						if(Filters.ContainsKey(UseID))
 						{
@@ -344,7 +344,7 @@ namespace Feeds
 					{
 						System.Diagnostics.Trace.WriteLine("Loading Filters...");
 						
-						F.ExtraFilters.Add(LoadFilters(N5));
+						F.ExtraFilters.Add(LoadFilters(FilterNode));
 					}
 				}
 				
@@ -367,18 +367,18 @@ namespace Feeds
 			
 			FL.Field = Node.Attributes["field"].InnerText;
 			
-			foreach(XmlNode N1 in Node.SelectNodes("keywords"))
+			foreach(XmlNode KeywordsNode in Node.SelectNodes("keywords"))
 			{
-				List<Filter> FL1 = new List<Filter>();
+				List<Filter> AndList = new List<Filter>();
 				
-				foreach(XmlNode N2 in N1.SelectNodes("keyword"))
+				foreach(XmlNode KeywordNode in KeywordsNode.SelectNodes("keyword"))
 				{
 					Filter F = new Filter();
 					
 					try
 					{
-						if(string.Compare(N2.Attributes["accept"].InnerText, "false", true) == 0
-							|| string.Compare(N2.Attributes["accept"].InnerText, "no", true) == 0)
+						if(string.Compare(KeywordNode.Attributes["accept"].InnerText, "false", true) == 0
+							|| string.Compare(KeywordNode.Attributes["accept"].InnerText, "no", true) == 0)
 							F.Accept = false;
 					}
 					catch
@@ -387,8 +387,8 @@ namespace Feeds
 					
 					try
 					{
-						if(string.Compare(N2.Attributes["expression"].InnerText, "true", true) == 0
-							|| string.Compare(N2.Attributes["expression"].InnerText, "yes", true) == 0)
+						if(string.Compare(KeywordNode.Attributes["expression"].InnerText, "true", true) == 0
+							|| string.Compare(KeywordNode.Attributes["expression"].InnerText, "yes", true) == 0)
 							F.Expression = true;
 					}
 					catch
@@ -397,7 +397,7 @@ namespace Feeds
 					
 					try
 					{
-						F.Name = N2.Attributes["name"].InnerText;
+						F.Name = KeywordNode.Attributes["name"].InnerText;
 					}
 					catch
 					{
@@ -406,7 +406,7 @@ namespace Feeds
 					
 					try
 					{
-						F.Value = N2.Attributes["value"].InnerText;	
+						F.Value = KeywordNode.Attributes["value"].InnerText;	
 					}
 					catch 
 					{
@@ -415,11 +415,11 @@ namespace Feeds
 					
 					if(!string.IsNullOrEmpty(F.Value))
 					{
-						FL1.Add(F);	
+						AndList.Add(F);	
 					}
 				}
 				
-				FL.Add(FL1);
+				FL.Add(AndList);
 				
 				System.Diagnostics.Trace.WriteLine("  -------------------");
 			}
