@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Mail;
 using System.Diagnostics;
 using System.IO;
-using Feeds.Properties;
 
 namespace Feeds
 {
@@ -275,7 +274,6 @@ namespace Feeds
 				}
 
 				string Body = Properties.Resources.Message;
-				string Tmp = string.Empty;
 
 				Body = SetTag(Body, "FEED_TITLE", Parent.Title);
 				Body = SetTag(Body, "FEED_DESCRIPTION", Parent.Description);
@@ -292,9 +290,7 @@ namespace Feeds
 
 				Body = SetTag(Body, "ENCLOSURE_URL", Enclosure.Url);
 
-				Tmp = (Enclosure.Length > 0) ? Enclosure.Length.ToString() : string.Empty;
-
-				Body = SetTag(Body, "ENCLOSURE_LENGHT", Tmp);
+				Body = SetTag(Body, "ENCLOSURE_LENGHT", (Enclosure.Length > 0) ? Enclosure.Length.ToString() : string.Empty);
 				Body = SetTag(Body, "ENCLOSURE_TYPE", Enclosure.Type);
 
 				// --- Item ---

@@ -1,4 +1,3 @@
-using Plugins;
 using System;
 using System.Collections.Generic;
 using System.IO;
