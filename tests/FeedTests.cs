@@ -53,11 +53,7 @@ namespace Feeds.Tests
 			using (FeedServer Http = new FeedServer())
 			{
 				foreach (string File in new[] { "rss2.xml?status=202", "missing.xml" })
-				{
 					Assert.ThrowsAny<Exception>(() => new Feed().LoadURL(Http.Url + File));
-					// A closed response frees its connection once the rest of its body is read, in the background
-					System.Threading.Thread.Sleep(500);
-				}
 
 				Feed Feed = new Feed();
 				Feed.LoadURL(Http.Url + "rss2.xml");

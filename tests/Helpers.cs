@@ -75,19 +75,21 @@ namespace Feeds.Tests
 
 				Ports.Add(Context.Request.RemoteEndPoint.Port);
 
+				byte[] Data = System.Text.Encoding.UTF8.GetBytes("Not found");
+
 				if (System.IO.File.Exists(File))
 				{
 					if (Status != null)
 						Context.Response.StatusCode = int.Parse(Status);
 
-					Context.Response.OutputStream.Write(System.IO.File.ReadAllBytes(File));
+					Data = System.IO.File.ReadAllBytes(File);
 				}
 				else
-				{
 					Context.Response.StatusCode = 404;
-					Context.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes("Not found"));
-				}
 
+				// With its length, the answer goes out in one write: a client that closes it unread frees its connection at once
+				Context.Response.ContentLength64 = Data.Length;
+				Context.Response.OutputStream.Write(Data);
 				Context.Response.Close();
 			}
 		}
